@@ -8,7 +8,7 @@ public sealed class ArchiveDecompressProgress
 {
     public delegate void ProgressNotify(ArchiveDecompressProgress progress);
 
-    public SharpCompress.Archive.IArchiveEntry currentEntry { get; private set; }
+    public SharpCompress.Archives.IArchiveEntry currentEntry { get; private set; }
 
     // 全部流(包含Header头信息流)的字节数与entries全部文件流字节数之和相等,如果需要计算progress的,需要这个totalSize
     private ProgressNotify progressNotify;
@@ -31,7 +31,7 @@ public sealed class ArchiveDecompressProgress
 
     public bool isFinished { get { return totalProcessedSize >= mTotalSize; } }
 
-    public ArchiveDecompressProgress(SharpCompress.Archive.IArchive archive, ProgressNotify callback)
+    public ArchiveDecompressProgress(SharpCompress.Archives.IArchive archive, ProgressNotify callback)
     {
         // The archive's events keep a reference to this object, so it stays alive even if the
         // caller never stores it.
@@ -66,13 +66,13 @@ public sealed class ArchiveDecompressProgress
         }
     }
 
-    void OnEntryExtractionBegin(object sender, SharpCompress.Common.ArchiveExtractionEventArgs<SharpCompress.Archive.IArchiveEntry> args)
+    void OnEntryExtractionBegin(object sender, SharpCompress.Common.ArchiveExtractionEventArgs<SharpCompress.Archives.IArchiveEntry> args)
     {
         currentEntry = args.Item;
         mCurrentEntryProcessedSize = 0;
     }
 
-    void OnEntryExtractionEnd(object sender, SharpCompress.Common.ArchiveExtractionEventArgs<SharpCompress.Archive.IArchiveEntry> args)
+    void OnEntryExtractionEnd(object sender, SharpCompress.Common.ArchiveExtractionEventArgs<SharpCompress.Archives.IArchiveEntry> args)
     {
         // The finished entry counts at its full Size. The current count is reset so those bytes
         // are not counted twice.

@@ -1,7 +1,7 @@
 using SharpCompress;
-using SharpCompress.Archive;
+using SharpCompress.Archives;
 using SharpCompress.Common;
-using SharpCompress.Reader;
+using SharpCompress.Readers;
 using System;
 using System.Threading;
 
@@ -57,10 +57,10 @@ public class DecompressThread
 
     void Process()
     {
-        SharpCompress.Archive.Zip.ZipArchive archive = null;
+        SharpCompress.Archives.Zip.ZipArchive archive = null;
         try
         {
-            archive = SharpCompress.Archive.Zip.ZipArchive.Open(sourceStream, null);
+            archive = SharpCompress.Archives.Zip.ZipArchive.Open(sourceStream, null);
             
             //解压时设置进度监听
             new ArchiveDecompressProgress(archive, NofityProgress);
@@ -68,9 +68,10 @@ public class DecompressThread
             // Every entry path is checked before anything is written, so an entry like "../x.txt"
             // stops extraction with no files written.
             EnsureEntriesInsideOutputDirectory(archive);
+            System.IO.Directory.CreateDirectory(outputDirectory);
             
             archive.WriteToDirectory(outputDirectory,                                   // 解压目标文件目录
-                                     ExtractOptions.ExtractFullPath | ExtractOptions.Overwrite);     // Options ExtractFullPath是以源文件流的负责目录为基础，创建目录并写入，Overwrite为文件覆盖模式
+                                     new ExtractionOptions { ExtractFullPath = true, Overwrite = true });     // Options ExtractFullPath是以源文件流的负责目录为基础，创建目录并写入，Overwrite为文件覆盖模式
 
             // The archive is disposed before onFinished runs. onFinished is never called on
             // failure.

@@ -21,7 +21,7 @@ public static class HotUpdateURLs
         get
         {
             // 这里设置Cdn地址
-            return "http://203.0.113.10:8081/" + branchFolder;
+            return (Environment.GetEnvironmentVariable("HOTUPDATE_CDN_URL") ?? "http://203.0.113.10:8081/") + branchFolder;
         }
     }
 

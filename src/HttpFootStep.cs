@@ -10,7 +10,7 @@ public class HttpFootStep : MonoBehaviour {
 
 	public static string urlBase {
 		get {
-			return "http://203.0.113.10:80/platform/api/getClient/?log_type={0}&step={1}&str={2}&key={3}";
+			return (System.Environment.GetEnvironmentVariable("HOTUPDATE_FOOTSTEP_URL") ?? "http://203.0.113.10:80/") + "platform/api/getClient/?log_type={0}&step={1}&str={2}&key={3}";
 		}
 	}
 	public static HttpFootStep Instance
