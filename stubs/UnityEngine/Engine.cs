@@ -27,6 +27,29 @@ namespace UnityEngine
             return !ReferenceEquals(obj, null) && !obj.mDestroyed;
         }
 
+        /// <summary>
+        /// A destroyed object equals null.
+        /// </summary>
+        public static bool operator ==(Object lhs, Object rhs)
+        {
+            return ReferenceEquals(lhs, rhs) || (ReferenceEquals(rhs, null) && !lhs) || (ReferenceEquals(lhs, null) && !rhs);
+        }
+
+        public static bool operator !=(Object lhs, Object rhs)
+        {
+            return !(lhs == rhs);
+        }
+
+        public override bool Equals(object other)
+        {
+            return base.Equals(other);
+        }
+
+        public override int GetHashCode()
+        {
+            return base.GetHashCode();
+        }
+
         public static void Destroy(Object obj)
         {
             Component component = obj as Component;
