@@ -247,7 +247,7 @@ namespace UnityEngine
     /// </summary>
     public static class Host
     {
-        public const float frameTime = 0.02f;
+        private const float frameTime = 0.02f;
         internal static readonly List<GameObject> sObjects = new List<GameObject>();
         internal static readonly List<MonoBehaviour> sStarting = new List<MonoBehaviour>();
         internal static readonly List<Coroutine> sCoroutines = new List<Coroutine>();
