@@ -84,9 +84,10 @@ public class Player
 
     public void Click(string path)
     {
-        Transform button = root.Find(path);
-        if (button != null && button.gameObject.activeInHierarchy && button.GetComponent<Button>() != null)
-            button.GetComponent<Button>().onClick.Invoke();
+        Transform target = root.Find(path);
+        Button button = target != null && target.gameObject.activeInHierarchy ? target.GetComponent<Button>() : null;
+        if (button != null)
+            button.onClick.Invoke();
         else
             mOutput.WriteLine("No active button " + path);
     }

@@ -14,8 +14,7 @@ public class ComponentTests
     {
         Log.Close();
         Host.Reset();
-        Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "hotupdate-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Application.persistentDataPath);
+        Application.persistentDataPath = LibraryTests.NewFolder();
         new GameObject("GameStart").AddComponent<GameStart>();
         write();
         Host.Quit();

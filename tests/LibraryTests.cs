@@ -12,7 +12,7 @@ using Xunit;
 
 public class LibraryTests
 {
-    static string NewFolder()
+    internal static string NewFolder()
     {
         string folder = Path.Combine(Path.GetTempPath(), "hotupdate-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
