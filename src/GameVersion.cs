@@ -93,10 +93,9 @@ public class GameVersion : IEquatable<GameVersion>
     public static GameVersion Parse(string filePath) {
         if (!File.Exists(filePath)) return null;
 
-        FileStream fs = new FileStream(filePath, FileMode.Open);
-        var gameVersion = Parse(fs);
-        fs.Close();
-        return gameVersion;
+        using (FileStream fs = new FileStream(filePath, FileMode.Open)) {
+            return Parse(fs);
+        }
     }
 
     public static GameVersion LoadFromPlayerPrefs()
@@ -148,7 +147,7 @@ public class GameVersion : IEquatable<GameVersion>
 
     public override int GetHashCode()
     {
-        return base.GetHashCode();
+        return mainVersion ^ (minorVersion << 8) ^ (publishedVersion << 16) ^ buildTime.GetHashCode();
     }
 
     public bool Equals(GameVersion other)

@@ -89,14 +89,14 @@ public class Gradient : BaseMeshEffect
         }
 
         // Example: with bottom 0 and top 100, a vertex at y 25 gets a colour 25% of the way from
-        // bottom to top.
+        // bottom to top. A mesh of no height takes the bottom colour.
         float uiElementHeight = topY - bottomY;
 
         // 根据处于上下矩形的高度比例渐变颜色
         for (int i = 0; i < vertexCount; i++)
         {
             vh.PopulateUIVertex(ref vertex, i);
-            vertex.color = Color32.Lerp(m_BottomColor, m_TopColor, (vertex.position.y - bottomY) / uiElementHeight);
+            vertex.color = Color32.Lerp(m_BottomColor, m_TopColor, uiElementHeight > 0 ? (vertex.position.y - bottomY) / uiElementHeight : 0f);
             vh.SetUIVertex(vertex, i);
         }
     }

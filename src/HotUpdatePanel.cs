@@ -213,7 +213,7 @@ public class HotUpdatePanel : MonoBehaviour
                 if (!string.IsNullOrEmpty(www.error))
                 {
                     Debug.LogErrorFormat("{0} occur in :{1}", www.error, www.url);
-                    break;
+                    continue;
                 }
 
                 cdnVersion = GameVersion.Parse(www.bytes);

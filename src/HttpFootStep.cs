@@ -75,5 +75,6 @@ public class HttpFootStep : MonoBehaviour {
 		{
 			Debug.LogError(www.error);
 		}
+		www.Dispose ();
 	}
 }

@@ -273,10 +273,10 @@ public class UpdateManifest
     {
         if (!File.Exists(filePath)) return null;
 
-        FileStream fs = new FileStream(filePath, FileMode.Open);
-        UpdateManifest manifest = Parse(fs);
-        fs.Close();
-        return manifest;
+        using (FileStream fs = new FileStream(filePath, FileMode.Open))
+        {
+            return Parse(fs);
+        }
     }
 
     public static UpdateManifest Parse(byte[] bytes)

@@ -67,7 +67,8 @@ public class Updater : MonoBehaviour
         get
         {
             if (totalFileSize <= 0) return 0.0f;
-            return (float)((loadedFileSize + (double)loadingFileSize * currentStepProgress) / totalFileSize);
+            // A package takes two steps, its download and its decompression, each half of its size.
+            return (float)((loadedFileSize + (double)loadingFileSize * (isPackageUpdate ? (finishedStep % 2 + currentStepProgress) / 2 : currentStepProgress)) / totalFileSize);
         }
     }
     public long loadingFileSize { get; protected set; }
