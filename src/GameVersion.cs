@@ -100,7 +100,7 @@ public class GameVersion : IEquatable<GameVersion>
 
     public static GameVersion LoadFromPlayerPrefs()
     {
-        return LoadFromPlayerPrefs("DRIVER_GameVersion");
+        return LoadFromPlayerPrefs(FirstPlayerPrefKeys.GameVersion);
     }
 
     public static GameVersion LoadFromPlayerPrefs(string prefKey)
@@ -115,7 +115,7 @@ public class GameVersion : IEquatable<GameVersion>
 
     public void SaveToPlayerPrefs()
     {
-        SaveToPlayerPrefs("DRIVER_GameVersion");
+        SaveToPlayerPrefs(FirstPlayerPrefKeys.GameVersion);
     }
 
     public void SaveToPlayerPrefs(string prefKey)

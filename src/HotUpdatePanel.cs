@@ -95,10 +95,10 @@ public class HotUpdatePanel : MonoBehaviour
     IEnumerator CheckUpdate()
     {
         SetViewType(ViewType.MainStepLoading);
-        ShowTips("正在检测游戏版本...");
+        ShowTips(FirstpassLanguage.CheckingVersion);
 
         GameVersion originalVersion = null;
-        GameVersion savedOrignialVersion = GameVersion.LoadFromPlayerPrefs("DRIVER_OriginalGameVersion");
+        GameVersion savedOrignialVersion = GameVersion.LoadFromPlayerPrefs(FirstPlayerPrefKeys.OriginalGameVersion);
         GameVersion currentVersion = GameVersion.LoadFromPlayerPrefs();
         using (WWW www = new WWW(HotUpdateURLs.originalVersionFilePath))
         {
@@ -126,7 +126,7 @@ public class HotUpdatePanel : MonoBehaviour
                 sign = GameSign.Parse(www.bytes);
             }
 
-            PlayerPrefs.SetInt("DRIVER_GamePackageFlag", sign.packageFlag);
+            PlayerPrefs.SetInt(FirstPlayerPrefKeys.GamePackageFlag, sign.packageFlag);
             Debug.Log("包标志：" + sign.packageFlag);
 
             if (sign.IsEmptyPackage())
@@ -140,7 +140,7 @@ public class HotUpdatePanel : MonoBehaviour
                 if (mAllProcessDone) yield break;
             }
 
-            originalVersion.SaveToPlayerPrefs("DRIVER_OriginalGameVersion");
+            originalVersion.SaveToPlayerPrefs(FirstPlayerPrefKeys.OriginalGameVersion);
             savedOrignialVersion = originalVersion;
             currentVersion = savedOrignialVersion;
             currentVersion.SaveToPlayerPrefs();
@@ -186,7 +186,7 @@ public class HotUpdatePanel : MonoBehaviour
             if (mAllProcessDone) yield break;
             newVersion.SaveToPlayerPrefs();
 
-            PlayerPrefs.SetInt("DRIVER_IsPackageComplete", 1);
+            PlayerPrefs.SetInt(FirstPlayerPrefKeys.IsPackageComplete, 1);
 
             if (isFirstPackageUpdate)
             {
@@ -284,9 +284,9 @@ public class HotUpdatePanel : MonoBehaviour
     /// 检测首包更新
     /// </summary>
     bool ShouldUpdateForFirstPackage() {
-        var result = PlayerPrefs.GetInt("DRIVER_GamePackageFlag") == 2
-                     && PlayerPrefs.GetInt("DRIVER_IsActiveUpdate", 0) == 1
-                     && PlayerPrefs.GetInt("DRIVER_IsPackageComplete", 0) == 0;
+        var result = PlayerPrefs.GetInt(FirstPlayerPrefKeys.GamePackageFlag) == 2
+                     && PlayerPrefs.GetInt(FirstPlayerPrefKeys.IsActiveUpdate, 0) == 1
+                     && PlayerPrefs.GetInt(FirstPlayerPrefKeys.IsPackageComplete, 0) == 0;
         return result;
     }
 
@@ -311,16 +311,16 @@ public class HotUpdatePanel : MonoBehaviour
                 HandleException(updater.error);
                 break;
             case Updater.ExecuteState.PreLoadManifest:
-                ShowTips("正在加载清单...");
+                ShowTips(FirstpassLanguage.LoadingManifest);
                 break;
             case Updater.ExecuteState.PreLoadAllPackages:
                 if (updater.sourceManifestURL == HotUpdateURLs.originalManifestFilePath)
                 {
-                    ShowTips(mImportantFileMissing ? "检测到重要文件丢失，正在重新配置资源，请稍候(不消耗流量)" : "正在为您的首次使用配置资源，请稍候(不消耗流量)");
+                    ShowTips(mImportantFileMissing ? FirstpassLanguage.MissingReinstall : FirstpassLanguage.Installing);
                 }
                 else
                 {
-                    ShowTips("正在更新，请稍候");
+                    ShowTips(FirstpassLanguage.Updating);
                 }
                 SetViewType(ViewType.Loading);
                 break;
@@ -328,7 +328,7 @@ public class HotUpdatePanel : MonoBehaviour
                 HttpFootStep.Instance.AddBeforeGameStep(kBeforeGameRecord.kGameDecompress);
                 break;
             case Updater.ExecuteState.PreLoadAllFiles:
-                ShowTips("正在更新，请稍候");
+                ShowTips(FirstpassLanguage.Updating);
                 SetViewType(ViewType.Loading);
                 break;
             default:
@@ -343,11 +343,11 @@ public class HotUpdatePanel : MonoBehaviour
         {
             case Updater.UpdateError.IOException:
             case Updater.UpdateError.UnauthorizedAccessException:
-                SetDownloadFailContentText("更新失败！请检查手机存储空间和状态后重试");
+                SetDownloadFailContentText(FirstpassLanguage.FailedIO);
                 SetViewType(ViewType.ShowDownloadFailure);
                 break;
             case Updater.UpdateError.NetworkException:
-                SetDownloadFailContentText("更新失败！请检查网络连接和设置后重试");
+                SetDownloadFailContentText(FirstpassLanguage.FailedNetwork);
                 SetViewType(ViewType.ShowDownloadFailure);
                 break;
             default:
@@ -360,19 +360,19 @@ public class HotUpdatePanel : MonoBehaviour
     void PreLoadPackageEntry(Updater updater, UpdatePackageEntry entry)
     {
         bool isOriginal = updater.sourceManifestURL == HotUpdateURLs.originalManifestFilePath;
-        string msg = string.Format(isOriginal ? "正在提取{0}..." : "正在下载{0}...", entry.Key);
+        string msg = string.Format(isOriginal ? FirstpassLanguage.Extracting_A1 : FirstpassLanguage.Loading_A1, entry.Key);
         ShowSubTips(msg);
     }
 
     void PreUncompressPackageEntry(Updater updater, UpdatePackageEntry entry)
     {
-        string msg = string.Format("正在解压{0}...", entry.Key);
+        string msg = string.Format(FirstpassLanguage.Uncompressing_A1, entry.Key);
         ShowSubTips(msg);
     }
 
     void PreLoadFileEntry(Updater updater, UpdateFileEntry entry)
     {
-        string msg = string.Format("正在下载约{0}资源，请耐心等候", HotUpdateUtility.GetReadableSizeString(updater.totalFileSize > 150 * 1024 * 1024 ? 150 * 1024 * 1024 : updater.totalFileSize));
+        string msg = string.Format(FirstpassLanguage.Loading2_A2, HotUpdateUtility.GetReadableSizeString(updater.totalFileSize > 150 * 1024 * 1024 ? 150 * 1024 * 1024 : updater.totalFileSize));
         ShowSubTips(msg);
     }
 
@@ -521,7 +521,7 @@ public class HotUpdatePanel : MonoBehaviour
         if (mLoadingTrans)
         {
             SetViewType(ViewType.MainStepLoading);
-            ShowTips("正在加载...");
+            ShowTips(FirstpassLanguage.Loading);
             ShowProgress(0f);                     
         }        
     }
