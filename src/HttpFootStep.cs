@@ -17,10 +17,10 @@ public class HttpFootStep : MonoBehaviour {
 	{
 		get {
 			if (inst == null) {
-				GameObject divisionObj = new GameObject ("HttpFootStep");
-				divisionObj.hideFlags = HideFlags.DontSave | HideFlags.HideInInspector;
-				DontDestroyOnLoad (divisionObj);
-				inst = divisionObj.AddComponent<HttpFootStep> ();
+				GameObject footStepObj = new GameObject ("HttpFootStep");
+				footStepObj.hideFlags = HideFlags.DontSave | HideFlags.HideInInspector;
+				DontDestroyOnLoad (footStepObj);
+				inst = footStepObj.AddComponent<HttpFootStep> ();
 			}
 
 			return inst;
