@@ -49,8 +49,7 @@ public static class HotUpdateURLs
 
     public static string GetFullResourcePath(string relativePath)
     {
-        string fullPath = string.Format("{0}/_AssetBundles/{1}/{2}", cdnServerURL, platformFolder, relativePath);
-        return fullPath;
+        return string.Format("{0}/_AssetBundles/{1}/{2}", cdnServerURL, platformFolder, relativePath);
     }
 
     public static string EncodeURL(string path, params string[] args)

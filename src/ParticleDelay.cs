@@ -35,11 +35,10 @@ public class ParticleDelay : MonoBehaviour
         for (int i = 0; i < pses.Length; i++)
         {
             DelayInfo di = pses[i];
-            handles[i] = new vp_Timer.Handle();;
+            handles[i] = new vp_Timer.Handle();
             // The system is passed as the timer argument. An entry with no system reaches Play as
             // null and cancels every timer still pending.
-            object obj = di.ps;
-            vp_Timer.In(di.delay, Play, obj, handles[i]);
+            vp_Timer.In(di.delay, Play, di.ps, handles[i]);
         }
 
         count = 0;

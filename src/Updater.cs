@@ -219,7 +219,6 @@ public class Updater : MonoBehaviour
 
     protected IEnumerator LoadAllPackages(UpdatePackageEntry[] packagesToUpdate)
     {
-        string assetBundlePath = sourceAssetBundleURL;
         totalStep = packagesToUpdate.Length * 2;
         finishedStep = 0;
         loadingFileSize = 0;
@@ -230,7 +229,7 @@ public class Updater : MonoBehaviour
         {
             UpdatePackageEntry entry = packagesToUpdate[i];
             loadingFileSize = entry.FileSize;
-            subCoroutine = LoadPackage(assetBundlePath, entry);
+            subCoroutine = LoadPackage(sourceAssetBundleURL, entry);
             while (subCoroutine.MoveNext())
                 yield return subCoroutine.Current;
             if (error != UpdateError.None) yield break;
@@ -243,7 +242,6 @@ public class Updater : MonoBehaviour
 
     protected IEnumerator LoadPackage(string packageDir, UpdatePackageEntry entry)
     {
-        string targetPath = targetAssetBundlePath;
         string sourcePath = packageDir + "/" + entry.Key;
         if (HotUpdateURLs.ShouldAddTimestampToURL(sourcePath))
         {
@@ -267,7 +265,7 @@ public class Updater : MonoBehaviour
         }
 
         PerformAction(preUncompressPackageEntry, entry);
-        mDecompressThread = new DecompressThread(zipStream, targetPath, null, true);
+        mDecompressThread = new DecompressThread(zipStream, targetAssetBundlePath, null, true);
         mDecompressThread.exceptionHandler += HandleException;
         mDecompressThread.onNotifyProgress += OnNotifyDecompressProgress;
         mDecompressThread.Start();
@@ -299,14 +297,13 @@ public class Updater : MonoBehaviour
         loadedFileSize = 0;
         ChangeExecuteState(ExecuteState.PreLoadAllFiles);
 
-        string sourceAssetBundlePath = sourceAssetBundleURL;
         System.DateTime timeNow = System.DateTime.Now;
         for (int i = 0, imax = filesToUpdate.Length; i < imax; ++i)
         {
             UpdateFileEntry entry = filesToUpdate[i];
             loadingFileSize = entry.FileSize;
             PerformAction(preLoadFileEntry, entry);
-            string sourcePath = string.Format("{0}/{1}", sourceAssetBundlePath, entry.Key);
+            string sourcePath = string.Format("{0}/{1}", sourceAssetBundleURL, entry.Key);
             sourcePath = HotUpdateURLs.EncodeURL(sourcePath, timeNow);
             using (WWW www = new WWW(sourcePath))
             {
